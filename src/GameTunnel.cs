@@ -413,6 +413,11 @@ namespace BelvaTia
 
         internal static void StartAutoReports()
         {
+            // Only with the diagnostics setting on. The reports wait minutes, so they run in the
+            // background while the game mode waits for the game.
+            if (!LauncherSettings.GetBoolean(DiagKey, false)) return;
+            LauncherMode.WriteLauncherLog("Tunnel: auto reports at 3 and 10 minutes");
+            new Thread(WriteAutoReports) { IsBackground = true }.Start();
         }
 
         internal static void StartForGame()
@@ -531,6 +536,7 @@ namespace BelvaTia
                     r.AppendLine("adapter: " + n.Name + " | " + n.Description + " | " + n.OperationalStatus);
             }
             catch { }
+            AppendDiagnostics(r);
             Action<string, string, int> tail = delegate(string title, string path, int lines)
             {
                 r.AppendLine("==== " + title + " (" + path + ")");

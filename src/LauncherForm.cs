@@ -14,7 +14,7 @@ namespace BelvaTia {
 	/// PvP options and the tunnel, and starts the game through the launcher executable.
 	/// </summary>
 	internal sealed class LauncherForm : Form {
-		private const string WebsiteUrl = "https://game-server-site.example";
+		internal const string WebsiteUrl = "https://game-server-site.example";
 		private const string DiscordUrl = "https://discord.gg/example-invite";
 		private readonly Label status=new Label();
 		private readonly Button play=new Button();

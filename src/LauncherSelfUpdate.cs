@@ -6,6 +6,14 @@ using System.Text.RegularExpressions;
 
 namespace BelvaTia
 {
+    // A newer launcher build named by the manifest's #LAUNCHER line.
+    internal sealed class LauncherRelease
+    {
+        internal Version Version;
+        internal string Sha256;
+        internal Uri Url;
+    }
+
     // Updating the launcher itself: the new build replaces the running exe in its own folder.
     internal static class LauncherSelfUpdate
     {
@@ -18,11 +26,8 @@ namespace BelvaTia
 
         internal static string ExePath
         {
-            get
-            {
-                using (var p = System.Diagnostics.Process.GetCurrentProcess())
-                    return Path.GetFullPath(p.MainModule.FileName);   // what the OS ran, not the source file name
-            }
+            // The launcher's own file: under Mono the process's main module is the runtime.
+            get { return Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location); }
         }
 
         private static string OldPath

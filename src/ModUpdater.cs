@@ -150,9 +150,9 @@ namespace BelvaTia
                 Uri url;
                 if (!Uri.TryCreate(f[2].Trim(), UriKind.Absolute, out url) || (url.Scheme != Uri.UriSchemeHttps && (!signedHttp || url.Scheme != Uri.UriSchemeHttp))) throw new InvalidDataException("Update URL must use HTTPS for " + relative);
                 string target = Path.GetFullPath(Path.Combine(gameRoot, relative));
-                // The trailing backslash stops a sibling such as C:\Game2 from passing as inside
+                // The trailing separator stops a sibling such as C:\Game2 from passing as inside
                 // C:\Game.
-                string rootPrefix = Path.GetFullPath(gameRoot).TrimEnd('\\') + "\\";
+                string rootPrefix = Path.GetFullPath(gameRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!target.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Update path escapes the game directory: " + relative);
                 // A file already matching its hash is skipped, so a repeated run downloads nothing
                 // and reports the mods as up to date.
@@ -204,11 +204,11 @@ namespace BelvaTia
         internal static int RestoreOriginals(string gameRoot)
         {
             int restored = 0;
-            string rootPrefix = Path.GetFullPath(gameRoot).TrimEnd('\\') + "\\";
+            string rootPrefix = Path.GetFullPath(gameRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string originalsRoot = OriginalsRoot();
             if (Directory.Exists(originalsRoot))
             {
-                string sourcePrefix = Path.GetFullPath(originalsRoot).TrimEnd('\\') + "\\";
+                string sourcePrefix = Path.GetFullPath(originalsRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (string source in Directory.GetFiles(originalsRoot, "*", SearchOption.AllDirectories))
                 {
                     // The path relative to the originals folder is the same path relative to the
@@ -251,7 +251,7 @@ namespace BelvaTia
             return false;
         }
 
-        static string StateRoot()
+        internal static string StateRoot()
         {
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Targem\StarConflict\community-server-preset");
             Directory.CreateDirectory(root); return root;

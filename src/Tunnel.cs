@@ -344,7 +344,7 @@ namespace BelvaTia
             return null;
         }
 
-        private static void WriteConfig(string[] s, string[] hy)
+        internal static void WriteConfig(string[] s, string[] hy)
         {
             string gameHosts = string.Join(", ", GameTunnel.GameHosts.Select(h => "\"" + h + "/32\""));
             string hy2Out = hy == null ? "" :
@@ -374,7 +374,9 @@ namespace BelvaTia
 hy2Out +
 "    {\"type\": \"direct\", \"tag\": \"direct\"}\n" +
 "  ],\n" +
-"  \"route\": {\"rules\": [" + udpRules + ", " + DropRest + "], \"final\": \"direct\", \"auto_detect_interface\": true}\n" +
+"  \"route\": {\"rules\": [" + udpRules + ", " + DropRest + "], \"final\": \"direct\", \"auto_detect_interface\": true},\n" +
+// The local control API that the support report's diagnostics read, with the secret in the form DiagSecret matches.
+"  \"experimental\": {\"clash_api\": {\"external_controller\": \"127.0.0.1:" + GameTunnel.DiagPort + "\", \"secret\": \"" + GameTunnel.NewSecret() + "\"}}\n" +
 "}\n";
             // The config is written as UTF-8 without a BOM.
             File.WriteAllText(Path.Combine(GameTunnel.Dir, "client.json"), json, new UTF8Encoding(false));
