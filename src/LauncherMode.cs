@@ -67,10 +67,11 @@ namespace BelvaTia
             File.AppendAllText(Path.Combine(ModUpdater.StateRoot(), "launcher.log"), "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] " + message + Environment.NewLine, new UTF8Encoding(false));
         }
 
-        // Quoted for a Windows command line, so the argument arrives whole.
+        // Quoted for a Windows command line, so the argument arrives whole. A backslash is quoted too:
+        // Mono reads an unquoted one as an escape.
         internal static string QuoteArgument(string arg)
         {
-            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0) return arg;
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"', '\\' }) < 0) return arg;
             StringBuilder quoted = new StringBuilder("\"");
             int backslashes = 0;
             foreach (char c in arg)
