@@ -148,19 +148,25 @@ namespace BelvaTia.Tests
         static Control StartUiThread()
         {
             Control marshal = null;
+            Exception failure = null;
             ManualResetEventSlim ready = new ManualResetEventSlim();
             Thread thread = new Thread(delegate()
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                marshal = new Control();
-                marshal.CreateControl();
+                try
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    marshal = new Control();
+                    marshal.CreateControl();
+                }
+                catch (Exception ex) { failure = ex; }
                 ready.Set();
-                Application.Run();
+                if (failure == null) Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            ready.Wait();
+            if (!ready.Wait(60000)) throw new TimeoutException("the UI thread did not start");
+            if (failure != null) throw new InvalidOperationException("the UI thread did not start", failure);
             return marshal;
         }
 

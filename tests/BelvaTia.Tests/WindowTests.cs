@@ -121,6 +121,8 @@ namespace BelvaTia.Tests
             LauncherSettings.Set("GamePath", root);
             using (Window w = new Window(() => new LauncherForm()))
             {
+                // The check on showing rewrites the same script: the option is set once it is done.
+                Assert.True(w.Until(() => w.Find<Label>(l => l.Text == "READY TO PLAY") != null));
                 CheckBox longWait = w.Find<CheckBox>(c => c.Text.StartsWith("Wait longer"));
                 w.Do(() => longWait.Checked = true);
             }
