@@ -29,6 +29,8 @@ namespace BelvaTia {
 		private int newsIndex;
 		private DateTime lastCheckOk = DateTime.MinValue;
 		private string lastCheckRoot;
+		// Set once the launcher exits for its new version, so Play does not go on to the game.
+		private bool restarting;
 		internal LauncherForm() {
 			Text="Star Conflict Europe - Unofficial Server"; ClientSize=new Size(1020,775); MinimumSize=new Size(900,725);
 			StartPosition=FormStartPosition.CenterScreen; Font=new Font("Segoe UI",9.5f); BackColor=Color.FromArgb(5,12,20); ForeColor=Color.FromArgb(226,235,242);
@@ -331,7 +333,7 @@ namespace BelvaTia {
 				// The new executable is started from its own folder before this process exits.
 				ProcessStartInfo restart=new ProcessStartInfo(LauncherSelfUpdate.ExePath);
 				restart.UseShellExecute=false;restart.WorkingDirectory=Path.GetDirectoryName(LauncherSelfUpdate.ExePath);
-				Process.Start(restart);Application.Exit();
+				Process.Start(restart);restarting=true;Application.Exit();
 				return true;
 			}catch(Exception ex){
 				WriteLauncherCheckLog(ex);
@@ -411,6 +413,7 @@ namespace BelvaTia {
 			// Without a usable game, Play becomes the Steam install.
 			if(!IsGameAvailable()){InstallGameThroughSteam();return;}
 			await CheckAndApplyAsync(false,true);
+			if(restarting)return;
 			play.Enabled=false;
 			// Play stays disabled while waiting for the tunnel, so a second click cannot start a
 			// second wait.

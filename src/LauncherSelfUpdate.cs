@@ -73,7 +73,8 @@ namespace BelvaTia
                 foreach (string line in manifest.Replace("\r\n", "\n").Split('\n'))
                 {
                     string[] t = line.Trim().Split('\t');
-                    if (t.Length != 4 || t[0] != "#LAUNCHER") continue;
+                    if (t[0] != "#LAUNCHER") continue;
+                    if (t.Length != 4) throw new InvalidDataException("Invalid #LAUNCHER line in the mod manifest");
                     string sha = t[2].Trim().ToUpperInvariant();
                     Version version;
                     Uri url;

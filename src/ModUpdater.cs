@@ -47,9 +47,10 @@ namespace BelvaTia
         {
             signedHttp = false;
             // An HTTPS manifest is not signature-checked. signedHttp stays false, so its entries
-            // must use HTTPS URLs too.
+            // must use HTTPS URLs too. Without a charset from the server it is read as UTF-8, as a
+            // plain HTTP one is.
             if (uri.Scheme == Uri.UriSchemeHttps)
-                using (WebClient client = NewClient()) return client.DownloadString(uri);
+                using (WebClient client = NewClient()) { client.Encoding = Encoding.UTF8; return client.DownloadString(uri); }
             if (uri.Scheme != Uri.UriSchemeHttp)
                 throw new InvalidDataException("Unsupported manifest URL: " + uri);
             byte[] body; string signatureText; byte[] signature;

@@ -103,6 +103,7 @@ namespace BelvaTia
         private volatile bool stopping;
         private Process box;
         private string[] server;
+        private Thread runner;
 
         internal TunnelService()
         {
@@ -117,7 +118,8 @@ namespace BelvaTia
             // routes.
             bool prepareOnly = args != null && args.Length > 0 && args[0] == "prepare";
             // The work runs off the service thread so OnStart returns promptly.
-            new Thread(() => Run(prepareOnly)) { IsBackground = true }.Start();
+            runner = new Thread(() => Run(prepareOnly)) { IsBackground = true };
+            runner.Start();
         }
 
         protected override void OnStop()
@@ -125,8 +127,14 @@ namespace BelvaTia
             // Setting this first ends the Run loop and StartBox retries. It also stops Run from
             // cleaning up a second time.
             stopping = true;
+            // Read before Run ends: the error or ready state that Run wrote before stopping itself
+            // stays for the launcher to read.
+            string state = GameTunnel.ReadState()[0];
+            // Run is waited for, so a sing-box or routes it added after this point are cleaned up
+            // too.
+            if (runner != null) runner.Join();
             Cleanup();
-            GameTunnel.WriteState("stopped", "");
+            if (state != "error" && state != "ready") GameTunnel.WriteState("stopped", "");
         }
 
         private void Run(bool prepareOnly)
@@ -188,7 +196,7 @@ namespace BelvaTia
                 }
             }
             catch (Exception ex) { GameTunnel.WriteState("error", ex.Message); }
-            // When OnStop started the shutdown, it already cleaned up.
+            // When OnStop started the shutdown, it cleans up once Run has ended.
             if (!stopping) { Cleanup(); SelfStop(); }
         }
 

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace BelvaTia.Tests
 {
-    // The support report and the tunnel config whose control API its diagnostics read.
+    // The support report, the tunnel config whose control API its diagnostics read, and the state a
+    // stopped tunnel service leaves.
     public class ReportTests
     {
         public ReportTests()
@@ -49,6 +50,28 @@ namespace BelvaTia.Tests
             {
                 if (had) File.Delete(config);
                 else Directory.Delete(GameTunnel.Dir, true);
+            }
+        }
+
+        [Fact]
+        public void AServiceStopKeepsTheErrorOrReadyStateThatItsRunLeftForTheLauncherAndOtherwiseSaysStopped()
+        {
+            bool had = Directory.Exists(GameTunnel.Dir);
+            Directory.CreateDirectory(GameTunnel.Dir);
+            string before = File.Exists(GameTunnel.StateFile) ? File.ReadAllText(GameTunnel.StateFile) : null;
+            try
+            {
+                foreach (string[] states in new[] { new[] { "error", "error" }, new[] { "ready", "ready" }, new[] { "up", "stopped" } })
+                {
+                    GameTunnel.WriteState(states[0], "the reason");
+                    new TunnelService().Stop();
+                    Assert.Equal(states[1], GameTunnel.ReadState()[0]);
+                }
+            }
+            finally
+            {
+                if (!had) Directory.Delete(GameTunnel.Dir, true);
+                else if (before != null) File.WriteAllText(GameTunnel.StateFile, before);
             }
         }
     }
