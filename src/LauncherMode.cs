@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace BelvaTia
@@ -53,7 +52,7 @@ namespace BelvaTia
             string lua = Path.Combine(root, @"data\ui\scripts\windows\loginwnd.lua");
             if (!File.Exists(lua)) throw new FileNotFoundException(UiText.T("Не найден файл игры", "Game file was not found"), lua);
             string text = File.ReadAllText(lua, Encoding.UTF8);
-            if (!Regex.IsMatch(text, @"(?m)^[ \t]*lw\.defaultServers\s*=\s*\r?\n[ \t]*\{\s*\r?\n")) throw new InvalidDataException(UiText.T("Структура loginwnd.lua не распознана. Возможно, версия клиента изменилась.", "The loginwnd.lua structure is not supported. The client version may have changed."));
+            // ApplyPreset throws for a script it does not recognise, before any backup or write.
             string updated = SetupForm.ApplyPreset(text);
             if (updated == text) return;
             SetupForm.CreateBackup(lua);
