@@ -68,10 +68,10 @@ namespace BelvaTia
                 using (StreamReader r = new StreamReader(fs, Encoding.UTF8))
                 {
                     // state, detail, timestamp, launcher version.
-                    string[] lines = r.ReadToEnd().Trim().Split('\t');
+                    string[] fields = r.ReadToEnd().Trim().Split('\t');
                     // An empty file yields { "", "" }. Only two fields are guaranteed, so callers
                     // check the length before using the timestamp.
-                    return lines.Length >= 2 ? lines : new string[] { lines[0], "" };
+                    return fields.Length >= 2 ? fields : new string[] { fields[0], "" };
                 }
             }
             catch { return new string[] { "none", "" }; }

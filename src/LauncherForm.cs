@@ -17,7 +17,7 @@ namespace BelvaTia {
 		internal const string WebsiteUrl = "https://game-server-site.example";
 		private const string DiscordUrl = "https://discord.gg/example-invite";
 		private readonly Label status=new Label();
-		private readonly Button play=new Button();
+		private readonly Button play;
 		private CheckBox tunnelBox;
 		private bool tunnelBusy;
 		private readonly TextBox gamePath=new TextBox();
@@ -41,7 +41,7 @@ namespace BelvaTia {
 			Label product=new Label{Text="COMMUNITY LAUNCHER  •  UNOFFICIAL SERVER  •  v"+LauncherSelfUpdate.Current.ToString(3),AutoSize=true,Font=new Font("Segoe UI Semibold",10),ForeColor=Color.FromArgb(72,202,235),Location=new Point(461,82)}; header.Controls.Add(product);
 			string currentLanguage=GameLanguage.GetConfigured(); header.Controls.Add(MakeFlagButton("RUSSIAN","Русский",Flags.Russia(),new Point(900,18),currentLanguage)); header.Controls.Add(MakeFlagButton("ENGLISH","English",Flags.UnitedKingdom(),new Point(952,18),currentLanguage));
 			FlowLayoutPanel links=new FlowLayoutPanel{FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Location=new Point(22,162),Size=new Size(976,38),Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right};
-			controlsAddLink(links,UiText.T("САЙТ","WEBSITE"),WebsiteUrl); controlsAddLink(links,"DISCORD",DiscordUrl); controlsAddLink(links,UiText.T("НАСТРОЙКА","SETTINGS"),null);
+			AddLinkButton(links,UiText.T("САЙТ","WEBSITE"),WebsiteUrl); AddLinkButton(links,"DISCORD",DiscordUrl); AddLinkButton(links,UiText.T("НАСТРОЙКА","SETTINGS"),null);
 			LinkLabel issue=new LinkLabel{Text=UiText.T("Не получается подключиться? Поможем в Discord","Can't connect? We'll help you on Discord"),AutoSize=true,Font=new Font("Segoe UI Semibold",10.5f),Margin=new Padding(24,7,0,0),LinkColor=Color.FromArgb(232,170,60),ActiveLinkColor=Color.White,VisitedLinkColor=Color.FromArgb(232,170,60),LinkBehavior=LinkBehavior.HoverUnderline};
 			issue.LinkClicked+=delegate{Process.Start(new ProcessStartInfo(DiscordUrl){UseShellExecute=true});};
 			links.Controls.Add(issue);
@@ -194,7 +194,7 @@ namespace BelvaTia {
 		/// A null url marks the Settings button, which opens the setup form as a modal dialog
 		/// instead of a web page.
 		/// </summary>
-		private void controlsAddLink(FlowLayoutPanel panel,string text,string url){Button b=MakeButton(text,Color.FromArgb(10,26,40)); b.Size=new Size(140,32); if(url==null)b.Click+=delegate{using(SetupForm f=new SetupForm())f.ShowDialog(this);};else b.Click+=delegate{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}; panel.Controls.Add(b);}
+		private void AddLinkButton(FlowLayoutPanel panel,string text,string url){Button b=MakeButton(text,Color.FromArgb(10,26,40)); b.Size=new Size(140,32); if(url==null)b.Click+=delegate{using(SetupForm f=new SetupForm())f.ShowDialog(this);};else b.Click+=delegate{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}; panel.Controls.Add(b);}
 		private Button MakeFlagButton(string value,string name,Image flag,Point location,string current){
 			bool selected=value==current;Button b=new Button{Image=flag,Location=location,Size=new Size(46,32),FlatStyle=FlatStyle.Flat,BackColor=Color.FromArgb(8,20,33),Cursor=selected?Cursors.Default:Cursors.Hand,Anchor=AnchorStyles.Top|AnchorStyles.Right,TabStop=false};
 			b.FlatAppearance.BorderSize=2;b.FlatAppearance.BorderColor=selected?Color.FromArgb(72,202,235):Color.FromArgb(8,20,33);new ToolTip().SetToolTip(b,name);

@@ -106,21 +106,21 @@ namespace BelvaTia
             string[] sources = Sources();
             // With no configured sources this returns an empty string, not an error.
             if (sources.Length == 0) return String.Empty;
-            Exception webFailure = null;
+            Exception lastFailure = null;
             bool allMirrorsWebFailures = true;   // the network message is only shown when every failure was a network one
             for (int i = 0; i < sources.Length; i++)
             {
                 string manifestUrl = sources[i];
                 if (onSource != null) onSource(i, sources.Length);
                 try { string result = ApplyFrom(gameRoot, manifestUrl); RememberSource(manifestUrl); return result; }
-                catch (WebException wex) { webFailure = wex; continue; }                                          // unreachable or timed out: next source
-                catch (IOException ioe) { webFailure = ioe; if (!(ioe.InnerException is System.Net.Sockets.SocketException)) allMirrorsWebFailures = false; continue; }   // the WebClient's download body stream reports a DROPPED LINK as a plain IOException with the socket's error as the inner exception; any other IOException is not a network error.
-                catch (InvalidDataException ide) { webFailure = ide; allMirrorsWebFailures = false; continue; }    // a signature/manifest format problem can still affect one mirror only
+                catch (WebException wex) { lastFailure = wex; continue; }                                         // unreachable or timed out: next source
+                catch (IOException ioe) { lastFailure = ioe; if (!(ioe.InnerException is System.Net.Sockets.SocketException)) allMirrorsWebFailures = false; continue; }   // the WebClient's download body stream reports a DROPPED LINK as a plain IOException with the socket's error as the inner exception; any other IOException is not a network error.
+                catch (InvalidDataException ide) { lastFailure = ide; allMirrorsWebFailures = false; continue; }   // a signature/manifest format problem can still affect one mirror only
             }
-            // webFailure is set here because the list is non-empty and every pass either returns
+            // lastFailure is set here because the list is non-empty and every pass either returns
             // or records a failure.
-            if (allMirrorsWebFailures) throw new ModNetworkException(webFailure);
-            throw webFailure;
+            if (allMirrorsWebFailures) throw new ModNetworkException(lastFailure);
+            throw lastFailure;
         }
 
         static string ApplyFrom(string gameRoot, string manifestUrl)

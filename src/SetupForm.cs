@@ -295,22 +295,22 @@ RefreshState();
             string entry = "\t" + Marker + "\r\n\t{ name = \"" + ServerName + "\", address = \"" + ServerAddress + "\" },\r\n";
             // The table header must be "lw.defaultServers =", then a line break, then "{" on its
             // own line, then a line break. A header with the brace on the same line is rejected.
-            Regex marker = new Regex(@"(?m)^([ \t]*lw\.defaultServers\s*=\s*\r?\n[ \t]*\{\s*\r?\n)");
-            if (!marker.IsMatch(text)) throw new InvalidDataException("Unsupported loginwnd.lua structure");
+            Regex tableHeader = new Regex(@"(?m)^([ \t]*lw\.defaultServers\s*=\s*\r?\n[ \t]*\{\s*\r?\n)");
+            if (!tableHeader.IsMatch(text)) throw new InvalidDataException("Unsupported loginwnd.lua structure");
             // The entry goes right after the opening brace of the first defaultServers table only,
             // so it becomes the first server in the list. For example, "lw.defaultServers
             // =\r\n{\r\n" is followed by the marker line and then the server line.
-            return marker.Replace(text, "$1" + entry, 1);
+            return tableHeader.Replace(text, "$1" + entry, 1);
         }
         internal static string RestoreBuiltInServers(string text) {
             // The built-in entries are stripped before being added again, so running a restore
             // twice does not duplicate them.
             text = Regex.Replace(text, @"(?m)^[ \t]*\{[ \t]*name[ \t]*=[ \t]*""(localhost|server)""[ \t]*,[ \t]*address[ \t]*=[ \t]*""(localhost)?""[ \t]*\},[ \t]*\r?\n", "");
             string entries = "\t{ name = \"localhost\", address = \"localhost\" },\r\n\t{ name = \"server\", address = \"\" },\r\n";
-            Regex marker = new Regex(@"(?m)^([ \t]*lw\.defaultServers\s*=\s*\r?\n[ \t]*\{\s*\r?\n)");
+            Regex tableHeader = new Regex(@"(?m)^([ \t]*lw\.defaultServers\s*=\s*\r?\n[ \t]*\{\s*\r?\n)");
             // Unlike ApplyPreset, a missing table header does not throw here. The text comes back
             // with the built-in entries removed and nothing added.
-            return marker.Replace(text, "$1" + entries, 1);
+            return tableHeader.Replace(text, "$1" + entries, 1);
         }
         internal static string CreateBackup(string loginFile) {
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Targem\StarConflict\community-server-preset");
