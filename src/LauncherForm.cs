@@ -81,7 +81,7 @@ namespace BelvaTia {
 			newsTimer.Interval=8000; newsTimer.Tick+=delegate{ if(newsItems.Count==0)return; newsIndex=(newsIndex+1)%newsItems.Count; ShowNewsItem();};
 			Panel serverPanel=new Panel{Location=new Point(720,205),Size=new Size(278,342),Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Right,BackColor=Color.FromArgb(10,26,40)}; Controls.Add(serverPanel);
 			serverPanel.Controls.Add(new Label{Text=UiText.T("СЕРВЕР","SERVER"),AutoSize=true,ForeColor=Color.FromArgb(70,188,235),Location=new Point(18,18)});
-			serverPanel.Controls.Add(new Label{Text="Star Conflict Europe - Unofficial Server",Size=new Size(242,58),Font=new Font("Segoe UI Semibold",11),ForeColor=Color.White,Location=new Point(18,45)});
+			serverPanel.Controls.Add(new Label{Text=SetupForm.ServerName,Size=new Size(242,58),Font=new Font("Segoe UI Semibold",11),ForeColor=Color.White,Location=new Point(18,45)});
 			status.Text=UiText.T("Проверка…","Checking…"); status.AutoSize=false; status.Size=new Size(240,46); status.Location=new Point(18,116); status.ForeColor=Color.FromArgb(150,170,190); serverPanel.Controls.Add(status);
 			CheckBox longPvp=MakeOptionBox(UiText.T("Дольше ждать игроков в PvP\n(до 5 мин)","Wait longer for PvP players\n(up to 5 min)"),PvpFlags.LongWaitEnabled,158,"LongPvpWait",UiText.T("PvP-бой только из игроков с этой галкой добирается ботами через ~5 минут вместо 1.\nЕсли в бою есть игрок без галки, бой начинается как обычно.\nДействует со следующего запуска игры.","A PvP game of players with this box only is filled with bots after ~5 minutes instead of 1.\nIf a player without it is in the game, it starts as usual.\nTakes effect from the next game start."));
 			serverPanel.Controls.Add(longPvp);
@@ -89,7 +89,7 @@ namespace BelvaTia {
 			serverPanel.Controls.Add(soloVsSquads);
 			// This hidden box holds the tunnel on/off state, and the visible button only flips it.
 			// It starts checked only if the setting is on and the service is actually installed.
-			tunnelBox=new CheckBox{Checked=LauncherSettings.GetBoolean("RuTunnel",false)&&GameTunnel.Installed(),Visible=false};
+			tunnelBox=new CheckBox{Checked=LauncherSettings.GetBoolean(GameTunnel.SettingKey,false)&&GameTunnel.Installed(),Visible=false};
 			Panel tunnelPanel=new Panel{Location=new Point(22,557),Size=new Size(976,92),BackColor=Color.FromArgb(18,40,58),Anchor=AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right};
 			// Draws a border and a 5 px accent bar on the left.
 			tunnelPanel.Paint+=delegate(object o,PaintEventArgs e){ using(Pen p=new Pen(Color.FromArgb(232,170,60))) e.Graphics.DrawRectangle(p,0,0,tunnelPanel.Width-1,tunnelPanel.Height-1); using(SolidBrush b=new SolidBrush(Color.FromArgb(232,170,60))) e.Graphics.FillRectangle(b,0,0,5,tunnelPanel.Height); };
@@ -347,7 +347,7 @@ namespace BelvaTia {
 				if(MessageBox.Show(this,UiText.T("Будет установлена служба «SC Game Tunnel» и скачан компонент туннеля (~30 МБ).\nWindows один раз спросит разрешение. Дальше туннель включается сам вместе с игрой и выключается после неё.\n\nПродолжить?","The \"SC Game Tunnel\" service will be installed and the tunnel component (~30 MB) downloaded.\nWindows asks for permission once. After that the tunnel starts with the game and stops after it.\n\nContinue?"),"SC Launcher",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK)return false;
 				// A code of -1 means the Windows permission prompt was refused. Success also
 				// requires the service to be present afterwards.
-				int code=GameTunnel.RunElevated("--tunnel-install");
+				int code=GameTunnel.RunElevated(GameTunnel.InstallArg);
 				if(code!=0||!GameTunnel.Installed()){
 					MessageBox.Show(this,code==-1?UiText.T("Без разрешения Windows туннель не установить.","The tunnel cannot be installed without Windows permission."):UiText.T("Не удалось установить службу туннеля (код "+code+").","Could not install the tunnel service (code "+code+")."),"SC Launcher",MessageBoxButtons.OK,MessageBoxIcon.Warning);
 					return false;
@@ -355,7 +355,7 @@ namespace BelvaTia {
 			}
 			// The setting is saved only after the service exists, so a failed install leaves it
 			// off.
-			LauncherSettings.Set("RuTunnel","true");
+			LauncherSettings.Set(GameTunnel.SettingKey,"true");
 			GameTunnel.StartService("prepare");
 			return true;
 		}
@@ -364,16 +364,16 @@ namespace BelvaTia {
 		private void DisableTunnel(){
 			// The setting is cleared first, so the tunnel stays off even if the user keeps the
 			// service.
-			LauncherSettings.Set("RuTunnel","false");
+			LauncherSettings.Set(GameTunnel.SettingKey,"false");
 			if(!GameTunnel.Installed())return;
 			if(MessageBox.Show(this,UiText.T("Удалить службу туннеля с компьютера? (Windows спросит разрешение.) Если нет, туннель просто не будет включаться.","Remove the tunnel service from this computer? (Windows asks for permission.) If not, the tunnel simply stays off."),"SC Launcher",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)
-				GameTunnel.RunElevated("--tunnel-uninstall");
+				GameTunnel.RunElevated(GameTunnel.UninstallArg);
 		}
 		// Перед запуском игры: если туннель выключен, а связь с игровым сервером похожа на
 		// заблокированную, предлагает его включить; если включён — ждёт (до 10 минут), пока он
 		// заработает. Игра запускается в любом случае.
 		private async Task<bool> PrepareTunnelAsync(){
-			if(!LauncherSettings.GetBoolean("RuTunnel",false)||!GameTunnel.Installed()){
+			if(!LauncherSettings.GetBoolean(GameTunnel.SettingKey,false)||!GameTunnel.Installed()){
 				// The user chose "don't ask again" earlier.
 				if(LauncherSettings.GetBoolean("TunnelNoSuggest",false))return true;
 				status.Text=UiText.T("Проверяем связь с сервером…","Checking the connection to the server…");
@@ -391,7 +391,7 @@ namespace BelvaTia {
 				status.Text=UiText.T("Обновляем службу туннеля…","Updating the tunnel service…");
 				MessageBox.Show(this,UiText.T("Лаунчер обновился, службу туннеля нужно обновить. Windows спросит разрешение.","The launcher was updated, the tunnel service needs an update. Windows asks for permission."),"SC Launcher",MessageBoxButtons.OK,MessageBoxIcon.Information);
 				// The service is started again only if the reinstall returned 0.
-				if(GameTunnel.RunElevated("--tunnel-install")==0)GameTunnel.StartService("prepare");
+				if(GameTunnel.RunElevated(GameTunnel.InstallArg)==0)GameTunnel.StartService("prepare");
 			}
 			// Polls every 500 ms for at most 10 minutes, about 1200 reads.
 			DateTime deadline=DateTime.UtcNow.AddMinutes(10);

@@ -10,13 +10,13 @@ namespace BelvaTia
         static int Main(string[] args)
         {
             // Windows-service mode: run the game tunnel instead of the UI.
-            if (args.Length == 1 && args[0] == "--tunnel-service") {
+            if (args.Length == 1 && args[0] == GameTunnel.ServiceArg) {
                 // Blocks until the service stops.
                 ServiceBase.Run(new TunnelService());
                 return 0;
             }
-            if (args.Length == 1 && args[0] == "--tunnel-install")   return GameTunnel.Install();
-            if (args.Length == 1 && args[0] == "--tunnel-uninstall") return GameTunnel.Uninstall();
+            if (args.Length == 1 && args[0] == GameTunnel.InstallArg) return GameTunnel.Install();
+            if (args.Length == 1 && args[0] == GameTunnel.UninstallArg) return GameTunnel.Uninstall();
 
             // Clean up what a previous self-update left behind before anything else runs.
             LauncherSelfUpdate.CleanupOld();

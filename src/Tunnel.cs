@@ -107,7 +107,7 @@ namespace BelvaTia
 
         internal TunnelService()
         {
-            ServiceName = "SCGameTunnel";
+            ServiceName = GameTunnel.ServiceName;
             CanStop = true;
             AutoLog = false;
         }
@@ -181,7 +181,7 @@ namespace BelvaTia
                 // Routes are added only once the tunnel is up. store=active keeps them out of the
                 // persistent route table, and Cleanup deletes the same set.
                 foreach (string host in GameTunnel.GameHosts)
-                    GameTunnel.RunTool("netsh.exe", "interface ipv4 add route prefix=" + host + "/32 interface=\"sc-game-tunnel\" nexthop=0.0.0.0 metric=1 store=active");
+                    GameTunnel.RunTool("netsh.exe", "interface ipv4 add route prefix=" + host + "/32 interface=\"" + GameTunnel.AdapterName + "\" nexthop=0.0.0.0 metric=1 store=active");
                 GameTunnel.WriteState("up", server[1] + (transport == "hy2" ? " + UDP" : ""));
                 // The grace period counts from tunnel start, so the game has 180 s to appear.
                 // After that, the service stops 180 s after the game process was last seen.
@@ -235,7 +235,7 @@ namespace BelvaTia
         private void Cleanup()
         {
             foreach (string host in GameTunnel.GameHosts)
-                GameTunnel.RunTool("netsh.exe", "interface ipv4 delete route prefix=" + host + "/32 interface=\"sc-game-tunnel\" store=active");
+                GameTunnel.RunTool("netsh.exe", "interface ipv4 delete route prefix=" + host + "/32 interface=\"" + GameTunnel.AdapterName + "\" store=active");
             try { if (box != null && !box.HasExited) { box.Kill(); box.WaitForExit(5000); } } catch { }
             GameTunnel.KillSingBox();
         }
@@ -373,7 +373,7 @@ namespace BelvaTia
 "{\n" +
 "  \"log\": {\"level\": \"warn\", \"timestamp\": true, \"output\": \"tunnel.log\"},\n" +
 "  \"inbounds\": [\n" +
-"    {\"type\": \"tun\", \"tag\": \"tun-in\", \"interface_name\": \"sc-game-tunnel\", \"address\": [\"172.19.77.1/30\"], \"mtu\": " + (hy == null ? 1400 : 1150) + ", \"auto_route\": false, \"stack\": \"gvisor\"}" + hy2Inbound + "\n" +
+"    {\"type\": \"tun\", \"tag\": \"tun-in\", \"interface_name\": \"" + GameTunnel.AdapterName + "\", \"address\": [\"172.19.77.1/30\"], \"mtu\": " + (hy == null ? 1400 : 1150) + ", \"auto_route\": false, \"stack\": \"gvisor\"}" + hy2Inbound + "\n" +
 "  ],\n" +
 "  \"outbounds\": [\n" +
 "    {\"type\": \"vless\", \"tag\": \"game\", \"server\": \"" + s[2] + "\", \"server_port\": " + int.Parse(s[3]) + ", \"uuid\": \"" + s[4] + "\", \"flow\": \"xtls-rprx-vision\", \"packet_encoding\": \"xudp\",\n" +
