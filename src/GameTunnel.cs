@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -12,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using System.Runtime.Serialization.Json;
 
 namespace BelvaTia
 {
@@ -233,7 +231,7 @@ namespace BelvaTia
             return req;
         }
 
-        static void AppendDiagnostics(System.Text.StringBuilder b)
+        static void AppendDiagnostics(StringBuilder b)
         {
             b.AppendLine("==== diagnostics");
             try
@@ -263,7 +261,7 @@ namespace BelvaTia
             try
             {
                 HttpWebRequest req = DiagRequest("/connections", secret, 5000);
-                using (System.Net.WebResponse resp = req.GetResponse())
+                using (WebResponse resp = req.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
                 {
                     string body = sr.ReadToEnd();

@@ -102,9 +102,9 @@ namespace BelvaTia {
             Controls.Add(copySteam);
             log.Location = new Point(27, 482); log.Size = new Size(799, 137); log.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             Controls.Add(log);
-// This must run after gamePath is filled, because the button's text and colour come from the file
-// in that folder.
-RefreshState();
+            // This must run after gamePath is filled, because the button's text and colour come from
+            // the file in that folder.
+            RefreshState();
             WriteLog(UiText.T("Готово к установке. Адрес и порт уже заполнены.", "Ready to install. The address and port are already filled in."));
         }
 
